@@ -199,6 +199,7 @@ namespace MoonLanding
             // anything that does not parse as a uint ends the game.
             if (!uint.TryParse(statusLine, out id))
             {
+                webResponse.Close();
                 // Stop the timer before the modal box, because MessageBox.Show runs a message loop
                 // in which Tick would keep firing and polling again.
                 updateLoop.Stop();
@@ -225,6 +226,7 @@ namespace MoonLanding
 
             landingPosL = float.Parse(landLine[0], System.Globalization.CultureInfo.InvariantCulture);
             landingPosR = float.Parse(landLine[1], System.Globalization.CultureInfo.InvariantCulture);
+            webResponse.Close();
 
         }
 

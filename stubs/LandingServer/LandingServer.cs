@@ -31,9 +31,8 @@ namespace LandingServer
             while (true)
             {
                 var context = listener.GetContext();
-                // Sent chunked, with no Content-Length: the client never closes a response, and Mono hands its
-                // connection back only once it has read a chunked body to the end.
                 byte[] body = Encoding.UTF8.GetBytes(Answer(games, context.Request));
+                context.Response.ContentLength64 = body.Length;
                 context.Response.ContentType = "text/plain; charset=utf-8";
                 context.Response.OutputStream.Write(body, 0, body.Length);
                 context.Response.Close();
