@@ -186,7 +186,9 @@ namespace MoonLanding
             catch (Exception exc)
             {
                 // On failure all state fields keep their previous values.
+                updateLoop.Stop();
                 MessageBox.Show("Failed to get response for given URL. " + exc.Message, "Exception caught", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                updateLoop.Start();
                 return;
             }
 

@@ -94,7 +94,7 @@ public class GameWindowTests : IDisposable
         {
             Assert.Equal(1, boxes);
 
-            ((System.Windows.Forms.Timer)Get(window, "updateLoop")).Stop();
+            // The timer runs on, and polls no more while the box is open.
             SetPosition(window, new PointF(5, 6));
             Call(window, "updateLoop_Tick", null, EventArgs.Empty);
             Assert.Equal(2, boxes);
