@@ -114,6 +114,7 @@ namespace MoonLanding
 
             e.Graphics.DrawString("Velocity X: " + velocity.X, font, Brushes.Black, 5, 230);
             e.Graphics.DrawString("Velocity Y: " + velocity.Y, font, Brushes.Black, 5, 250);
+            font.Dispose();
 
             if (thrusterL == 1)
             {
