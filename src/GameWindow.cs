@@ -136,7 +136,7 @@ namespace MoonLanding
         {
             float sec = (float)timePassed / 1000;
 
-            position.X += velocity.X * timePassed+ 0;
+            position.X += velocity.X * timePassed;
         }
 
         private void UpdateFromServer(bool start, string thrusters = "")
